@@ -205,6 +205,7 @@ namespace GalmeLia
             yonetici.ActiveLinkColor = Sabit.Kirmizi;
             yonetici.Font = new Font("Segoe UI", 9f);
             yonetici.LinkClicked += (s, e) => YoneticiGiris();
+            p.Controls.Add(yonetici);
             return p;
         }
 
@@ -285,6 +286,7 @@ namespace GalmeLia
             unuttum.LinkColor = Sabit.Kirmizi;
             unuttum.ActiveLinkColor = Sabit.KirmiziKoyu;
             unuttum.LinkClicked += (s, e) => SifremiUnuttum();
+            p.Controls.Add(unuttum);
             return p;
         }
 
