@@ -52,3 +52,29 @@ namespace Tests
         }
     }
 }
+
+namespace Tests
+{
+    /// <summary>stubs/ altındaki bir yerine-geçen sunucuyu boş bir portta başlatır ("PORT n" satırını bekler).</summary>
+    internal class Sunucu : IDisposable
+    {
+        public readonly int Port;
+        public readonly string Kok = Ortam.GeciciKlasor();
+        private readonly Process p;
+
+        public Sunucu(string python, string betik, string arg)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo(python, "\"" + Path.Combine(Ortam.Kok, "stubs", betik) + "\" --root \"" + Kok + "\" --port 0 " + arg);
+            psi.UseShellExecute = false;
+            psi.RedirectStandardOutput = true;
+            p = Process.Start(psi);
+            Port = int.Parse(p.StandardOutput.ReadLine().Substring(5));
+        }
+
+        public void Dispose()
+        {
+            try { p.Kill(); } catch { }
+            p.Dispose();
+        }
+    }
+}
