@@ -169,7 +169,7 @@ namespace ZalleBex
         private static Kart KartEkle(Panel p, string baslik, int y, int boy)
         {
             Kart k = Ekle(p, new Kart(), 0, y, 700, boy);
-            Label l = Etiket(k, baslik, 16, 12, 660);
+            Label l = Etiket(k, baslik, 16, 12, 500);
             l.Font = new Font(Tema.FontAdi, 11f, FontStyle.Bold);
             return k;
         }
@@ -509,7 +509,8 @@ namespace ZalleBex
             lblHaftaGunu.Visible = cmbHaftaGunu.Visible = g.Siklik == 3;
             lblAyGunu.Visible = numAyGunu.Visible = g.Siklik == 4;
             btnGorevSil.Enabled = ayar.Gorevler.Count > 1;
-            lblSonraki.Text = g.Zamanla ? "Sonraki çalışma: " + g.SonrakiCalisma().ToString("dd.MM.yyyy dddd HH:mm") : "Otomatik yedek kapalı.";
+            DateTime sonraki = g.SonrakiCalisma();
+            lblSonraki.Text = g.Zamanla ? "Sonraki çalışma: " + Tarih(sonraki) + " (" + Ayarlar.GunAdlari[((int)sonraki.DayOfWeek + 6) % 7] + ")" : "Otomatik yedek kapalı.";
         }
 
         private Panel SayfaKalici()
@@ -518,7 +519,7 @@ namespace ZalleBex
             Kart k = KartEkle(p, "Yeni kalıcı yedek", 0, 330);
             Etiket(k, "Açıklama", 16, 48, 100);
             txtAciklama = Ekle(k, new TextBox(), 120, 46, 400, 26);
-            Etiket(k, "Veritabanları", 16, 84, 300);
+            Etiket(k, "Veritabanları", 16, 84, 250);
             clbKaliciDb = Ekle(k, new CheckedListBox(), 16, 108, 250, 150);
             clbKaliciDb.CheckOnClick = true;
             Etiket(k, "Klasörler", 280, 84, 300);
