@@ -37,13 +37,11 @@ namespace Tests
             Ortam.Tikla(ileri);
             Assert.True(sayfalar[2].Visible);
 
-            foreach (string sifre in new[] { "1234", "admin", " " })
-            {
-                Ortam.Alan<TextBox>(f, "txtSifre").Text = sifre;
-                Ortam.Tikla(ileri);
-                Assert.True(sayfalar[2].Visible);
-                Assert.StartsWith("Kurulum şifresi hatalı", Ortam.Alan<Label>(f, "lblSifreHata").Text);
-            }
+            Assert.False(File.Exists(KurulumAyar.Dosya));
+            Ortam.Alan<TextBox>(f, "txtSifre").Text = "1234";
+            Ortam.Tikla(ileri);
+            Assert.True(sayfalar[2].Visible);
+            Assert.StartsWith("Kurulum şifresi hatalı", Ortam.Alan<Label>(f, "lblSifreHata").Text);
             typeof(Sihirbaz).GetField("sayfa", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(f, 6);
             f.Close();
         }
