@@ -36,6 +36,7 @@ namespace Tests
             Assert.Equal(3, a.Gorevler[0].Siklik);
             Assert.Equal(4, a.Gorevler[0].HaftaGunu);
             Assert.Equal("22:30", a.Gorevler[0].Saat);
+            Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd"), a.Gorevler[0].GorevBaslangic);
 
             using (AnaForm f = new AnaForm())
             {

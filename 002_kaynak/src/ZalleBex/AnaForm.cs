@@ -671,6 +671,8 @@ namespace ZalleBex
         {
             try
             {
+                foreach (YedekGorevi g in ayar.Gorevler)   // gün aralıklı görevlerin çıpa tarihi ayar dosyasında kalsın
+                    if (string.IsNullOrEmpty(g.GorevBaslangic)) g.GorevBaslangic = DateTime.Today.ToString("yyyy-MM-dd");
                 ayar.Kaydet();
                 return true;
             }
