@@ -9,7 +9,8 @@ login. SQL logins are given at start; no TLS (PRELOGIN answers encryption NOT_SU
 
     python3 stubs/tds.py --root /tmp/sql --login sa:Sifre123 [--edition 4] [--version 16.0.1000.6] [--port 1433]
 
---edition is SERVERPROPERTY('EngineEdition'): 4 is Express (no backup compression), 2 Standard, 3 Enterprise.
+--edition is SERVERPROPERTY('EngineEdition'): 4 is Express (no backup compression), 2 Standard, 3 Enterprise;
+before version 10.50 (2008 R2) only Enterprise compresses backups.
 With --port 0 a free port is taken. The first line printed is "PORT <n>" once it listens.
 """
 import argparse
@@ -175,8 +176,9 @@ def run_sql(text, params):
 def backup(db, path, options):
     if not any(n == db for n, _, _ in databases()) or db == 'tempdb':
         raise SqlError(911, "Database '%s' does not exist. Make sure that the name is entered correctly." % db)
-    if 'COMPRESSION' in options and opts.edition == 4:
-        raise SqlError(1844, 'BACKUP DATABASE WITH COMPRESSION is not supported on Express Edition.')
+    major, minor = [int(x) for x in opts.version.split('.')[:2]]
+    if 'COMPRESSION' in options and (opts.edition == 4 or (major, minor) < (10, 50) and opts.edition != 3):
+        raise SqlError(1844, 'BACKUP DATABASE WITH COMPRESSION is not supported on %s.' % EDITIONS.get(opts.edition, 'this edition'))
     if not path:
         raise SqlError(137, 'Must declare the scalar variable "@d".', 15)
     with open(state_file(db + '.mdf'), 'rb') as f:

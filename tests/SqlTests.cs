@@ -19,7 +19,7 @@ namespace Tests
             if (sql != null) sql.Dispose();
         }
 
-        Ayarlar Baslat(int surum, string sqlSifre, params string[] dbler)
+        Ayarlar Baslat(string surum, string sqlSifre, params string[] dbler)
         {
             Ortam.AyarlariSil();
             sql = new Sunucu("python3", "tds.py", "--login sa:Sifre123 --edition " + surum);
@@ -49,7 +49,7 @@ namespace Tests
         [Fact]
         public void ExpressteListeGzipYedekVeSonYedekTarihi()
         {
-            Ayarlar a = Baslat(4, "Sifre123", "Muhasebe");
+            Ayarlar a = Baslat("4", "Sifre123", "Muhasebe");
             List<DbBilgi> l = Sql.Veritabanlari(Sql.Baglanti(a));
             Assert.Equal(new[] { "Muhasebe", "master", "model", "msdb" }, l.Select(d => d.Ad));
             Assert.Equal(3.0, l[0].BoyutMB, 3);
@@ -71,7 +71,7 @@ namespace Tests
         [Fact]
         public void StandarttaSikistirmaliYedekEksikVeritabaniYalnizKendiAdiminiBozar()
         {
-            Ayarlar a = Baslat(2, "Sifre123", "Yok", "Muhasebe");
+            Ayarlar a = Baslat("2", "Sifre123", "Yok", "Muhasebe");
             Motor m = new Motor(null, null);
             m.Calistir(a, a.Gorevler[0]);
             Assert.Equal(1, m.Hata);
@@ -87,9 +87,19 @@ namespace Tests
         }
 
         [Fact]
+        public void Sql2008StandarttaSikistirmasizGzipYedek()
+        {
+            Ayarlar a = Baslat("2 --version 10.0.5500.0", "Sifre123", "Muhasebe");
+            Motor m = new Motor(null, null);
+            m.Calistir(a, a.Gorevler[0]);
+            Assert.Equal(0, m.Hata);
+            Assert.Matches(@"Muhasebe_\d{8}_\d{4}\.bak\.gz$", Directory.GetFiles(NasSql()).Single());
+        }
+
+        [Fact]
         public void YanlisSqlGirisiReddedilirSystemGirisiKaydedilir()
         {
-            Ayarlar a = Baslat(4, "yanlis");
+            Ayarlar a = Baslat("4", "yanlis");
             SqlException hata = Assert.Throws<SqlException>(() => Sql.Veritabanlari(Sql.Baglanti(a)));
             Assert.Equal(18456, hata.Number);
 

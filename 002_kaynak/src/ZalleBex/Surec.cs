@@ -40,7 +40,7 @@ namespace ZalleBex
             Directory.CreateDirectory(Ayarlar.Klasor);
             var di = new DirectoryInfo(Ayarlar.Klasor);
             DirectorySecurity guvenlik = di.GetAccessControl();
-            guvenlik.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier("S-1-5-32-545"),
+            guvenlik.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User,
                 FileSystemRights.Modify, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                 PropagationFlags.None, AccessControlType.Allow));
             di.SetAccessControl(guvenlik);
@@ -50,7 +50,7 @@ namespace ZalleBex
                 try
                 {
                     FileSecurity f = File.GetAccessControl(dosya);
-                    f.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier("S-1-5-32-545"),
+                    f.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User,
                         FileSystemRights.Modify, AccessControlType.Allow));
                     File.SetAccessControl(dosya, f);
                 }

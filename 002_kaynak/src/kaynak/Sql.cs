@@ -101,6 +101,7 @@ namespace ZalleBex
                 string ver = r.GetString(1);
                 int major = int.Parse(ver.Split('.')[0]);
                 if (major < 10) return false;                    // 2008 öncesi — sıkıştırma 2008'de
+                if (major == 10 && int.Parse(ver.Split('.')[1]) < 50 && r.GetInt32(0) != 3) return false; // 2008'de yalnız Enterprise
                 return true;
             }
         }
