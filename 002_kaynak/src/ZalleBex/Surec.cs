@@ -39,8 +39,9 @@ namespace ZalleBex
         {
             Directory.CreateDirectory(Ayarlar.Klasor);
             var di = new DirectoryInfo(Ayarlar.Klasor);
+            SecurityIdentifier kullanici = WindowsIdentity.GetCurrent().User;
             DirectorySecurity guvenlik = di.GetAccessControl();
-            guvenlik.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User,
+            guvenlik.AddAccessRule(new FileSystemAccessRule(kullanici,
                 FileSystemRights.Modify, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                 PropagationFlags.None, AccessControlType.Allow));
             di.SetAccessControl(guvenlik);
@@ -50,7 +51,7 @@ namespace ZalleBex
                 try
                 {
                     FileSecurity f = File.GetAccessControl(dosya);
-                    f.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User,
+                    f.AddAccessRule(new FileSystemAccessRule(kullanici,
                         FileSystemRights.Modify, AccessControlType.Allow));
                     File.SetAccessControl(dosya, f);
                 }
