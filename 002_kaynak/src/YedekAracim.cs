@@ -15,8 +15,6 @@ using System.Threading;
 
 namespace ZalleBex
 {
-    // ==================== TEMEL BİLEŞENLER ====================
-
     class Motor
     {
         // Uzun süren bağlantı kopmalarını da atlatsın diye 30 deneme × en çok 12 saatlik bekleme
@@ -215,7 +213,7 @@ namespace ZalleBex
 
             L("   internet bağlantısı yok, bağlantı gelince devam edilecek (en fazla " + (EnUzunBeklemeDk / 60) + " saat beklenir)");
 
-            var ogeltti = DateTime.Now;
+            var sonUyari = DateTime.Now;
             while ((DateTime.Now - bas).TotalMinutes < EnUzunBeklemeDk)
             {
                 for (int i = 15; i > 0; i--)
@@ -229,9 +227,9 @@ namespace ZalleBex
                     Thread.Sleep(3000);
                     return true;
                 }
-                if ((DateTime.Now - ogeltti).TotalMinutes >= 5)
+                if ((DateTime.Now - sonUyari).TotalMinutes >= 5)
                 {
-                    ogeltti = DateTime.Now;
+                    sonUyari = DateTime.Now;
                     L("   hâlâ bekleniyor (" + (int)(DateTime.Now - bas).TotalMinutes + " dk) - " + sonBaglantiHatasi);
                 }
             }
@@ -403,7 +401,7 @@ namespace ZalleBex
         {
             gorevId = g.Id;
             L("========== Yedekleme başladı: " + g.Ad + " (" + Environment.MachineName + (Otomatik ? ", otomatik" : "") + ") ==========");
-            string sure = DateTime.Now.ToString("yyyyMMdd_HHmm");
+            string zaman = DateTime.Now.ToString("yyyyMMdd_HHmm");
             string hedef = "/home/Yedekler/" + Guvenli(Environment.MachineName) + (g.NasAltKlasor.Length > 0 ? "/" + g.NasAltKlasor : "");
             string gecici = GeciciKlasor();
 
@@ -432,7 +430,7 @@ namespace ZalleBex
                             {
                                 sira++;
                                 string adim = "[" + sira + "/" + toplam + "] " + db;
-                                string safsa = Guvenli(db), bak = Path.Combine(gecici, safsa + "_" + sure + ".bak"), gz = bak + ".gz";
+                                string dbAd = Guvenli(db), bak = Path.Combine(gecici, dbAd + "_" + zaman + ".bak"), gz = bak + ".gz";
                                 try
                                 {
                                     I(0, adim + " - SQL yedeği alınıyor..."); L("SQL yedek: " + db);
@@ -441,11 +439,11 @@ namespace ZalleBex
                                     if (!sikistirma) { I(0, adim + " - sıkıştırılıyor..."); Gzip(bak, gz); File.Delete(bak); }
                                     L("   " + Path.GetFileName(gonderilecek) + " (" + (new FileInfo(gonderilecek).Length / 1048576.0).ToString("0.0") + " MB) NAS'a gönderiliyor...");
                                     ParcaliYukle(nas, gonderilecek, hedef + "/SQL", adim + " - NAS'a gönderiliyor");
-                                    if (a.IlkYedekSakla) IlkYedekKontrol(nas, hedef, gonderilecek, safsa, adim);
+                                    if (a.IlkYedekSakla) IlkYedekKontrol(nas, hedef, gonderilecek, dbAd, adim);
                                     File.Delete(gonderilecek);
                                     L("   TAMAM");
                                     Basari++;
-                                    EskileriSil(nas, hedef + "/SQL", safsa, sikistirma ? ".bak" : ".bak.gz", g.Sakla);
+                                    EskileriSil(nas, hedef + "/SQL", dbAd, sikistirma ? ".bak" : ".bak.gz", g.Sakla);
                                 }
                                 catch (Exception ex)
                                 {
@@ -469,7 +467,7 @@ namespace ZalleBex
                         string ad = Guvenli(new DirectoryInfo(kl).Name);
                         if (ad.Length == 0 || ad.EndsWith(":") || ad.EndsWith("_")) ad = "Surucu_" + Guvenli(kl.Substring(0, 1));
                         string adim = "[" + sira + "/" + toplam + "] " + Path.GetFileName(kl.TrimEnd('\\'));
-                        string zip = Path.Combine(gecici, ad + "_" + sure + ".zip");
+                        string zip = Path.Combine(gecici, ad + "_" + zaman + ".zip");
                         try
                         {
                             if (!Directory.Exists(kl)) throw new Exception("klasör bulunamadı");
@@ -534,8 +532,8 @@ namespace ZalleBex
 
         public void KaliciCalistir(Ayarlar a, string aciklama, List<string> dbler, List<string> klasorler)
         {
-            string sure = DateTime.Now.ToString("yyyyMMdd_HHmm");
-            string ad = sure + (string.IsNullOrEmpty(aciklama) ? "" : "_" + Guvenli(aciklama));
+            string zaman = DateTime.Now.ToString("yyyyMMdd_HHmm");
+            string ad = zaman + (string.IsNullOrEmpty(aciklama) ? "" : "_" + Guvenli(aciklama));
             string hedef = KaliciKok + "/" + ad;
             L("========== Kalıcı yedek başladı: " + ad + " ==========");
             string gecici = GeciciKlasor();
@@ -571,7 +569,7 @@ namespace ZalleBex
                             {
                                 sira++;
                                 string adim = "[" + sira + "/" + toplam + "] " + db;
-                                string bak = Path.Combine(gecici, Guvenli(db) + "_" + sure + ".bak"), gz = bak + ".gz";
+                                string bak = Path.Combine(gecici, Guvenli(db) + "_" + zaman + ".bak"), gz = bak + ".gz";
                                 try
                                 {
                                     I(0, adim + " - SQL yedeği alınıyor..."); L("SQL yedek: " + db);
@@ -597,7 +595,7 @@ namespace ZalleBex
                     string kad = Guvenli(new DirectoryInfo(kl).Name);
                     if (kad.Length == 0 || kad.EndsWith(":") || kad.EndsWith("_")) kad = "Surucu_" + Guvenli(kl.Substring(0, 1));
                     string adim = "[" + sira + "/" + toplam + "] " + Path.GetFileName(kl.TrimEnd('\\'));
-                    string zip = Path.Combine(gecici, kad + "_" + sure + ".zip");
+                    string zip = Path.Combine(gecici, kad + "_" + zaman + ".zip");
                     try
                     {
                         if (!Directory.Exists(kl)) throw new Exception("klasör bulunamadı");
