@@ -30,7 +30,7 @@ namespace ZalleBex
             }
         }
 
-        static string X(string s)
+        static string XmlKacis(string s)
         {
             return SecurityElement.Escape(s);
         }
@@ -87,7 +87,7 @@ namespace ZalleBex
 "    <Priority>7</Priority>\r\n" +
 "    <RestartOnFailure><Interval>PT15M</Interval><Count>3</Count></RestartOnFailure>\r\n" +
 "  </Settings>\r\n" +
-"  <Actions Context=\"Author\"><Exec><Command>" + X(yol) + "</Command><Arguments>/auto " + X(g.Id) + "</Arguments></Exec></Actions>\r\n" +
+"  <Actions Context=\"Author\"><Exec><Command>" + XmlKacis(yol) + "</Command><Arguments>/auto " + XmlKacis(g.Id) + "</Arguments></Exec></Actions>\r\n" +
 "</Task>\r\n";
             string tmp = Path.Combine(Ayarlar.Klasor, "gorev.xml");
             File.WriteAllText(tmp, xml, System.Text.Encoding.Unicode);
@@ -105,7 +105,7 @@ namespace ZalleBex
         }
 
         /// <summary>Gorev kimliginden Windows gorev adini uretir.</summary>
-        static string AdOf(string id)
+        static string WindowsGorevAdi(string id)
         {
             return id == "1" ? "ZalleBex Otomatik Yedek" : "ZalleBex Gorev " + id;
         }
@@ -134,7 +134,7 @@ namespace ZalleBex
             {
                 string s = id.Trim();
                 if (s.Length > 0 && !kalan.Contains(s))
-                    Kaldir(AdOf(s));
+                    Kaldir(WindowsGorevAdi(s));
             }
             File.WriteAllLines(KuruluDosya, kalan.ToArray());
         }

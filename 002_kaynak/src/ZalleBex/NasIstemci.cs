@@ -205,20 +205,20 @@ namespace ZalleBex
             r.Timeout = -1;
             r.ReadWriteTimeout = 1800000;
             r.KeepAlive = false;
-            using (Stream volk = r.GetRequestStream())
+            using (Stream akis = r.GetRequestStream())
             {
-                volk.Write(govdeBas, 0, govdeBas.Length);
+                akis.Write(govdeBas, 0, govdeBas.Length);
                 byte[] tampon = new byte[1024 * 1024];
                 long gonderildi = 0;
                 int n;
                 using (FileStream fs = File.OpenRead(yerelDosya))
                     while ((n = fs.Read(tampon, 0, tampon.Length)) > 0)
                     {
-                        volk.Write(tampon, 0, n);
+                        akis.Write(tampon, 0, n);
                         gonderildi += n;
                         if (ilerleme != null) ilerleme(gonderildi, boy);
                     }
-                volk.Write(govdeSon, 0, govdeSon.Length);
+                akis.Write(govdeSon, 0, govdeSon.Length);
             }
             using (HttpWebResponse cevap = (HttpWebResponse)r.GetResponse())
             using (StreamReader sr = new StreamReader(cevap.GetResponseStream(), Encoding.UTF8))
