@@ -515,7 +515,7 @@ namespace GalmeLia
             bool menu = chkMenu.Checked;
             Goster(4);
 
-            Thread is_ = new Thread(() =>
+            Thread kurulumIsi = new Thread(() =>
             {
                 try
                 {
@@ -544,8 +544,8 @@ namespace GalmeLia
                     }));
                 }
             });
-            is_.IsBackground = true;
-            is_.Start();
+            kurulumIsi.IsBackground = true;
+            kurulumIsi.Start();
         }
     }
 }
